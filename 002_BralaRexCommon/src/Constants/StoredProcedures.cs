@@ -1,0 +1,6 @@
+namespace BralaRex.Common.Constants;
+
+public static class StoredProcedures
+{
+    public const string ZenritorSessionCrud = "ZenritorSessionCRUD";
+}

@@ -1,0 +1,6 @@
+namespace BralaRex.Common.Interfaces;
+
+public interface IDatabaseConnection
+{
+    string ZenritorDatabaseConnection { get; }
+}

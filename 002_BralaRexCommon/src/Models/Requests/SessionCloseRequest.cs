@@ -1,0 +1,5 @@
+namespace BralaRex.Common.Models.Requests;
+
+public class SessionCloseRequest
+{
+}
