@@ -97,17 +97,19 @@ public sealed class SqlServer(IConfiguration configuration, ILogger<SqlServer> l
 
     private static async Task WriteMessage(NetworkStream stream, byte[] reply, int packetSize)
     {
+        var packets = new MemoryStream();
         byte packetId = 1;
-        for (var offset = 0; offset < reply.Length || offset == 0; offset += packetSize - 8)
+        var offset = 0;
+        do
         {
             var length = Math.Min(packetSize - 8, reply.Length - offset);
-            var last = offset + length >= reply.Length;
-            byte[] header = [0x04, (byte)(last ? 1 : 0), (byte)((length + 8) >> 8), (byte)(length + 8), 0, 0, packetId++, 0];
-            await stream.WriteAsync(header);
-            await stream.WriteAsync(reply.AsMemory(offset, length));
-            if (last)
-                break;
-        }
+            var last = offset + length == reply.Length;
+            packets.Write([0x04, (byte)(last ? 1 : 0), (byte)((length + 8) >> 8), (byte)(length + 8), 0, 0, packetId++, 0]);
+            packets.Write(reply, offset, length);
+            offset += length;
+        } while (offset < reply.Length);
+
+        await stream.WriteAsync(packets.ToArray());
     }
 
     /// <summary>
