@@ -156,14 +156,29 @@ public class GrpcClientServiceTests(StubsFixture stubs)
         Assert.True(client.Service.SessionClosed);
     }
 
-    [Fact]
-    public async Task NoBackEnd_RaisesOperationEvent()
+    private sealed class CountingContext : SynchronizationContext
     {
+        public int Posts;
+
+        public override void Post(SendOrPostCallback callback, object? state)
+        {
+            Interlocked.Increment(ref Posts);
+            callback(state);
+        }
+    }
+
+    [Fact]
+    public async Task NoBackEnd_RaisesOperationEvent_OnContextOfCreation()
+    {
+        var context = new CountingContext();
+        SynchronizationContext.SetSynchronizationContext(context);
         using var client = new Client("http://127.0.0.1:1");
+        SynchronizationContext.SetSynchronizationContext(null);
 
         await client.Service.SendAuthParamsRequest();
 
         Assert.Contains("форму входа", await client.Next<string>("OnOperationEvent"));
+        Assert.Equal(1, context.Posts);
     }
 
     [Fact]
