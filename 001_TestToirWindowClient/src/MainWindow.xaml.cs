@@ -210,10 +210,11 @@ namespace TestToirWindowClient
                             return;
                         }
 
-                        // FindLogicalNode looks up the control by Name. Raising ClickEvent runs
+                        // FindLogicalNode looks up the control by Name (a numeric name N is btn_N, as
+                        // WindowBuilder names it). Raising ClickEvent runs
                         // Window_OnButtonClick just as a real click would, so the same
                         // fill-and-send path is followed.
-                        if (LogicalTreeHelper.FindLogicalNode(MainStack, name) is Button btn)
+                        if (LogicalTreeHelper.FindLogicalNode(MainStack, int.TryParse(name, out var number) ? $"btn_{number}" : name) is Button btn)
                             btn.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                         else
                             _logger.LogWarning("Кнопка с названием {0} в окне не найдена!", name);
