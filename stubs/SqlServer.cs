@@ -46,7 +46,7 @@ public sealed class SqlServer(IConfiguration configuration, ILogger<SqlServer> l
             while (true)
                 _ = Serve(await listener.AcceptTcpClientAsync());
         }
-        catch (Exception) when (!listener.Server.IsBound)
+        catch (Exception exception) when (exception is SocketException or ObjectDisposedException)
         {
         }
     }
@@ -197,20 +197,19 @@ public sealed class SqlServer(IConfiguration configuration, ILogger<SqlServer> l
     {
         r.ReadByte();
         var type = r.ReadByte();
-        if (type is IntN or FloatN or BitN or 0x24)
+        if (type is IntN or FloatN or BitN)
         {
             r.ReadByte();
             var data = r.ReadBytes(r.ReadByte());
             return data.Length == 0 ? null : type switch
             {
-                IntN => data.Length switch { 1 => data[0], 2 => BitConverter.ToInt16(data), 4 => BitConverter.ToInt32(data), _ => BitConverter.ToInt64(data) },
-                FloatN => data.Length == 4 ? BitConverter.ToSingle(data) : BitConverter.ToDouble(data),
-                BitN => data[0] != 0,
-                _ => new Guid(data).ToString(),
+                IntN => data.Length == 4 ? BitConverter.ToInt32(data) : BitConverter.ToInt64(data),
+                FloatN => BitConverter.ToDouble(data),
+                _ => data[0] != 0,
             };
         }
 
-        if (type is not (NVarChar or 0xEF))
+        if (type != NVarChar)
             throw new NotSupportedException($"Parameter type 0x{type:X2} is not supported.");
 
         var maxLength = r.ReadUInt16();
@@ -260,17 +259,14 @@ public sealed class SqlServer(IConfiguration configuration, ILogger<SqlServer> l
                     rows.Add(row);
                 }
 
-                var types = columns.Select((_, i) => declared[i].ToUpperInvariant() switch
-                {
-                    "BIT" => BitN,
-                    "INT" => (byte)4,
-                    _ => rows.Select(row => row[i]).FirstOrDefault(value => value is not DBNull) switch
+                var types = columns.Select((_, i) => declared[i].Equals("BIT", StringComparison.OrdinalIgnoreCase)
+                    ? BitN
+                    : rows.Select(row => row[i]).FirstOrDefault(value => value is not DBNull) switch
                     {
-                        long => (byte)8,
+                        long => IntN,
                         double => FloatN,
                         _ => NVarChar,
-                    },
-                }).ToArray();
+                    }).ToArray();
                 results.Add((columns, types, rows));
             } while (reader.NextResult());
 
@@ -279,7 +275,7 @@ public sealed class SqlServer(IConfiguration configuration, ILogger<SqlServer> l
     }
 
     /// <summary>
-    /// Types: 4 and 8 are int and bigint (INTN), then FLTN, BITN and nvarchar(max)
+    /// Types: bigint (INTN 8), float (FLTN 8), bit (BITN) and nvarchar(max)
     /// </summary>
     private static void ColumnMetadata(BinaryWriter w, string[] columns, byte[] types)
     {
@@ -294,11 +290,8 @@ public sealed class SqlServer(IConfiguration configuration, ILogger<SqlServer> l
                 case NVarChar:
                     w.Write(NVarChar); w.Write((ushort)0xFFFF); w.Write(Collation);
                     break;
-                case FloatN or BitN:
-                    w.Write(types[i]); w.Write((byte)(types[i] == BitN ? 1 : 8));
-                    break;
                 default:
-                    w.Write(IntN); w.Write(types[i]);
+                    w.Write(types[i]); w.Write((byte)(types[i] == BitN ? 1 : 8));
                     break;
             }
             BVarChar(w, columns[i]);
@@ -332,9 +325,6 @@ public sealed class SqlServer(IConfiguration configuration, ILogger<SqlServer> l
                 break;
             case BitN:
                 w.Write((byte)1); w.Write(Convert.ToBoolean(value));
-                break;
-            case 4:
-                w.Write((byte)4); w.Write(Convert.ToInt32(value));
                 break;
             default:
                 w.Write((byte)8); w.Write(Convert.ToInt64(value));

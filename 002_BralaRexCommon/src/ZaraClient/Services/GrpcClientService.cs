@@ -111,7 +111,6 @@ public class GrpcClientService : IDisposable
     {
         _cancellation.Cancel();
         _channel.Dispose();
-        GC.SuppressFinalize(this);
     }
 
     private async Task ReadStream(string sessionId)

@@ -32,7 +32,7 @@ public static class WindowService
         };
 
         foreach (var input in model.Inputs ?? [])
-            windowEvent.Values[input.Name] = input.Value ?? string.Empty;
+            windowEvent.Values[input.Name] = input.Value;
 
         return windowEvent;
     }
