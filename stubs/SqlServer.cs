@@ -1,8 +1,13 @@
-// Stand-in for SQL Server: enough of TDS 7.4 for Microsoft.Data.SqlClient with Encrypt=false (pre-login answers
-// that encryption is not supported, so no TLS): pre-login, login, SQL batch, RPC by procedure name and
-// sp_executesql. The SQL runs in SQLite, in memory: Sql/schema.sql at start, Sql/NAME.sql for procedure NAME.
+// Stand-in for SQL Server: enough of TDS 7.4 for Microsoft.Data.SqlClient with Encrypt=true (pre-login answers
+// that encryption is on, then TLS 1.2 with a self-signed certificate made at start, whose public part is written
+// to SqlServer:Certificate in the temp folder for clients to pin): pre-login, login, SQL batch, RPC by procedure
+// name and sp_executesql. The SQL runs in SQLite, in memory: Sql/schema.sql at start, Sql/NAME.sql for procedure NAME.
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Microsoft.Data.Sqlite;
 
@@ -18,15 +23,22 @@ public sealed class SqlServer(IConfiguration configuration, ILogger<SqlServer> l
     private readonly SqliteConnection _database = new("Data Source=:memory:");
     private readonly Lock _lock = new();
     private TcpListener? _listener;
+    private X509Certificate2? _certificate;
 
     public Task StartAsync(CancellationToken cancellationToken)
     {
         _database.Open();
         Execute(File.ReadAllText(Path.Combine(SqlFolder, "schema.sql")), []);
 
+        using var key = ECDsa.Create();
+        using var certificate = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+        _certificate = X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
+        var certificateFile = Path.Combine(Path.GetTempPath(), configuration["SqlServer:Certificate"]!);
+        File.WriteAllText(certificateFile, certificate.ExportCertificatePem());
+
         _listener = new TcpListener(IPAddress.Loopback, configuration.GetValue<int>("SqlServer:Port"));
         _listener.Start();
-        logger.LogInformation("SQL Server stand-in listens on {endpoint}", _listener.LocalEndpoint);
+        logger.LogInformation("SQL Server stand-in listens on {endpoint}, its certificate is {file}", _listener.LocalEndpoint, certificateFile);
         _ = Accept(_listener);
 
         return Task.CompletedTask;
@@ -54,7 +66,7 @@ public sealed class SqlServer(IConfiguration configuration, ILogger<SqlServer> l
     private async Task Serve(TcpClient client)
     {
         using var _ = client;
-        var stream = client.GetStream();
+        Stream stream = client.GetStream();
         var packetSize = 4096;
 
         try
@@ -71,14 +83,69 @@ public sealed class SqlServer(IConfiguration configuration, ILogger<SqlServer> l
                 };
 
                 await WriteMessage(stream, reply, type == Login ? 4096 : packetSize);
+
+                if (type == PreLogin)
+                    stream = await Encrypt(client.GetStream());
             }
         }
-        catch (IOException)
+        catch (Exception exception) when (exception is IOException or AuthenticationException)
         {
         }
     }
 
-    private static async Task<(byte Type, byte[] Message)?> ReadMessage(NetworkStream stream)
+    /// <summary>
+    /// TLS handshake; after it, all TDS packets go inside TLS
+    /// </summary>
+    private async Task<Stream> Encrypt(NetworkStream network)
+    {
+        var handshake = new PreLoginStream(network);
+        var tls = new SslStream(handshake);
+        await tls.AuthenticateAsServerAsync(new SslServerAuthenticationOptions { ServerCertificate = _certificate, EnabledSslProtocols = SslProtocols.Tls12 });
+        handshake.Done = true;
+        return tls;
+    }
+
+    /// <summary>
+    /// Until Done, TLS records travel as the payload of PRELOGIN packets; then the bytes go as they are
+    /// </summary>
+    private sealed class PreLoginStream(NetworkStream network) : Stream
+    {
+        private int _left;
+        public bool Done;
+
+        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken token = default)
+        {
+            if (Done)
+                return await network.ReadAsync(buffer, token);
+
+            if (_left == 0)
+            {
+                var header = new byte[8];
+                await network.ReadExactlyAsync(header, token);
+                _left = (header[2] << 8 | header[3]) - 8;
+            }
+
+            var read = await network.ReadAsync(buffer[..Math.Min(buffer.Length, _left)], token);
+            _left -= read;
+            return read;
+        }
+
+        public override ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken token = default)
+            => Done ? network.WriteAsync(buffer, token) : network.WriteAsync((byte[])[PreLogin, 1, (byte)((buffer.Length + 8) >> 8), (byte)(buffer.Length + 8), 0, 0, 0, 0, .. buffer.Span], token);
+
+        public override int Read(byte[] buffer, int offset, int count) => ReadAsync(buffer.AsMemory(offset, count)).AsTask().Result;
+        public override void Write(byte[] buffer, int offset, int count) => WriteAsync(buffer.AsMemory(offset, count)).AsTask().Wait();
+        public override void Flush() { }
+        public override bool CanRead => true;
+        public override bool CanWrite => true;
+        public override bool CanSeek => false;
+        public override long Length => throw new NotSupportedException();
+        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+    }
+
+    private static async Task<(byte Type, byte[] Message)?> ReadMessage(Stream stream)
     {
         var message = new MemoryStream();
         var header = new byte[8];
@@ -95,7 +162,7 @@ public sealed class SqlServer(IConfiguration configuration, ILogger<SqlServer> l
         return (header[0], message.ToArray());
     }
 
-    private static async Task WriteMessage(NetworkStream stream, byte[] reply, int packetSize)
+    private static async Task WriteMessage(Stream stream, byte[] reply, int packetSize)
     {
         var packets = new MemoryStream();
         byte packetId = 1;
@@ -113,9 +180,9 @@ public sealed class SqlServer(IConfiguration configuration, ILogger<SqlServer> l
     }
 
     /// <summary>
-    /// VERSION and ENCRYPTION = 2 (not supported)
+    /// VERSION and ENCRYPTION = 1 (on)
     /// </summary>
-    private static byte[] PreLoginReply() => [0x00, 0, 11, 0, 6, 0x01, 0, 17, 0, 1, 0xFF, 16, 0, 0, 0, 0, 0, 0x02];
+    private static byte[] PreLoginReply() => [0x00, 0, 11, 0, 6, 0x01, 0, 17, 0, 1, 0xFF, 16, 0, 0, 0, 0, 0, 0x01];
 
     private static byte[] LoginReply(byte[] login, ref int packetSize)
     {

@@ -69,6 +69,10 @@ public class DatabaseTests
     }
 
     [Fact]
+    public void GetConnectionString_AsksForEncryption()
+        => Assert.Equal(SqlConnectionEncryptOption.Mandatory, new SqlConnectionStringBuilder(DatabaseUtils.GetConnectionString("zenritor", "zenritor", "Zenritor", "127.0.0.1,14331")).Encrypt);
+
+    [Fact]
     public async Task ErrorPaths_Throw()
     {
         await Assert.ThrowsAsync<ArgumentNullException>(() => _utils.ExecuteQueryAsync("", "SELECT 1"));

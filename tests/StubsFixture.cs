@@ -11,7 +11,8 @@ public sealed class StubsFixture : IAsyncLifetime
 {
     public const string BackEnd = "http://127.0.0.1:15005";
     public const string DialogFlow = "http://127.0.0.1:15006";
-    public static readonly string Database = DatabaseUtils.GetConnectionString("zenritor", "zenritor", "Zenritor", "127.0.0.1,14331");
+    public static readonly string Database = DatabaseUtils.GetConnectionString("zenritor", "zenritor", "Zenritor", "127.0.0.1,14331")
+        + $"ServerCertificate={Path.Combine(Path.GetTempPath(), "stubs-tests-14331.cer")};";
 
     public WebApplication App { get; } = Build(15005, 15006, 14331);
 
@@ -20,6 +21,7 @@ public sealed class StubsFixture : IAsyncLifetime
         $"--Kestrel:Endpoints:BackEnd:Url=http://127.0.0.1:{backEnd}",
         $"--Kestrel:Endpoints:DialogFlow:Url=http://127.0.0.1:{dialogFlow}",
         $"--SqlServer:Port={sqlServer}",
+        $"--SqlServer:Certificate=stubs-tests-{sqlServer}.cer",
     ]);
 
     public Task InitializeAsync() => App.StartAsync();

@@ -10,7 +10,8 @@ namespace BralaRex.Common.Example;
 
 /// <summary>
 /// Пример: авторизация, сессия в БД и запросы в диалоги.
-/// Аргументы: адрес SQL Server (127.0.0.1,14330) и адрес диалогов (http://127.0.0.1:5006)
+/// Аргументы: адрес SQL Server (127.0.0.1,14330), адрес диалогов (http://127.0.0.1:5006)
+/// и файл сертификата SQL Server (его пишет заглушка: sqlserver-stand-in.cer во временной папке)
 /// </summary>
 public static class Program
 {
@@ -20,7 +21,8 @@ public static class Program
 
     public static async Task Main(string[] args)
     {
-        var connection = new DatabaseConnection(DatabaseUtils.GetConnectionString("zenritor", "zenritor", "Zenritor", args.ElementAtOrDefault(0) ?? "127.0.0.1,14330"));
+        var connection = new DatabaseConnection(DatabaseUtils.GetConnectionString("zenritor", "zenritor", "Zenritor", args.ElementAtOrDefault(0) ?? "127.0.0.1,14330")
+            + $"ServerCertificate={args.ElementAtOrDefault(2) ?? Path.Combine(Path.GetTempPath(), "sqlserver-stand-in.cer")};");
         var provider = new ServiceCollection().AddLogging(builder => builder.AddConsole()).BuildServiceProvider();
         var databaseUtils = new DatabaseUtils(provider.GetRequiredService<ILogger<DatabaseUtils>>());
         var sessions = new DatabaseSessionService(provider.GetRequiredService<ILogger<DatabaseSessionService>>(), databaseUtils, Options.Create<IDatabaseConnection>(connection));

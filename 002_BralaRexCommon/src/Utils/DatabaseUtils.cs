@@ -230,5 +230,5 @@ public class DatabaseUtils
            $"Application Name={login};" +
            $"User Id={login};" +
            $"Password={password};" +
-           $"Encrypt=false;";
+           $"Encrypt=true;";
 }
