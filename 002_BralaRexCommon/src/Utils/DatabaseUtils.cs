@@ -34,14 +34,14 @@ public class DatabaseUtils
         
         connection ??= new SqlConnection(connectionString);
 
-        if (connection.State == ConnectionState.Closed)
-            await connection.OpenAsync(token);
-
-        if (connection.State != ConnectionState.Open)
-            throw new InvalidOperationException("Не удалось открыть соединение с БД");
-
         try
         {
+            if (connection.State == ConnectionState.Closed)
+                await connection.OpenAsync(token);
+
+            if (connection.State != ConnectionState.Open)
+                throw new InvalidOperationException("Не удалось открыть соединение с БД");
+
             await using var cmd = new SqlCommand(query, connection);
             {
                 cmd.CommandType = queryType;
@@ -49,7 +49,7 @@ public class DatabaseUtils
 
                 if (queryParams is not null)
                 {
-                    cmd.Parameters.AddRange(queryParams.Select(p => new SqlParameter(p.Key, p.Value)).ToArray());
+                    cmd.Parameters.AddRange(queryParams.Select(p => new SqlParameter(p.Key, p.Value ?? DBNull.Value)).ToArray());
                 }
 
                 await cmd.ExecuteNonQueryAsync(token);
@@ -81,14 +81,14 @@ public class DatabaseUtils
         
         connection ??= new SqlConnection(connectionString);
 
-        if (connection.State == ConnectionState.Closed)
-            await connection.OpenAsync(token);
-
-        if (connection.State != ConnectionState.Open)
-            throw new InvalidOperationException("Не удалось открыть соединение с БД");
-
         try
         {
+            if (connection.State == ConnectionState.Closed)
+                await connection.OpenAsync(token);
+
+            if (connection.State != ConnectionState.Open)
+                throw new InvalidOperationException("Не удалось открыть соединение с БД");
+
             await using var cmd = new SqlCommand(query, connection);
             {
                 cmd.CommandType = queryType;
@@ -96,7 +96,7 @@ public class DatabaseUtils
 
                 if (queryParams is not null)
                 {
-                    cmd.Parameters.AddRange(queryParams.Select(p => new SqlParameter(p.Key, p.Value)).ToArray());
+                    cmd.Parameters.AddRange(queryParams.Select(p => new SqlParameter(p.Key, p.Value ?? DBNull.Value)).ToArray());
                 }
                 
                 using (var adapter = new SqlDataAdapter(cmd))
