@@ -44,9 +44,9 @@ namespace TestToirWindowClient
             ConfigureServices(services);
             ServiceProvider = services.BuildServiceProvider();
 
-            var majorWindow = ServiceProvider.GetRequiredService<SelectAssistantWindow>();
-            majorWindow.AssistantSelected += OnAssistantSelected;
-            majorWindow.Show();
+            var selectAssistantWindow = ServiceProvider.GetRequiredService<SelectAssistantWindow>();
+            selectAssistantWindow.AssistantSelected += OnAssistantSelected;
+            selectAssistantWindow.Show();
         }
 
         private static void OnAssistantSelected(object? sender, string number)
@@ -56,8 +56,8 @@ namespace TestToirWindowClient
             // AppConfig and MainWindow reads AssistantNumber when the login form is submitted.
             settings.AssistantNumber = number;
 
-            var majorWindow = ServiceProvider.GetRequiredService<MainWindow>();
-            majorWindow.Show();
+            var mainWindow = ServiceProvider.GetRequiredService<MainWindow>();
+            mainWindow.Show();
         }
 
         private void ConfigureServices(IServiceCollection services)
