@@ -374,13 +374,13 @@ namespace TestToirWindowClient
             {
                 if (element is TextBox box)
                 {
-                    var inputValue = _currentWindow?.Inputs?.Find(x => x.Name == box.Name);
+                    var input = _currentWindow?.Inputs?.Find(x => x.Name == box.Name);
 
-                    if (inputValue is not null)
-                        inputValue.Value = box.Text;
+                    if (input is not null)
+                        input.Value = box.Text;
                 }
-                else if (element is StackPanel panel1)
-                    FillInputValues(panel1);
+                else if (element is StackPanel nestedPanel)
+                    FillInputValues(nestedPanel);
             }
         }
     }
