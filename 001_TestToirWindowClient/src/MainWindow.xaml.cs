@@ -181,7 +181,7 @@ namespace TestToirWindowClient
 
                             ClearWindow();
 
-                            WindowBuilder.BuildInterface(e.Elements, MainStack, MainStack.ActualWidth, Window_OnButtonClick!);
+                            WindowBuilder.BuildInterface(e.Elements, MainStack, MainStack.ActualWidth, Window_OnButtonClick);
                         });
                     }
                     break;
@@ -328,7 +328,7 @@ namespace TestToirWindowClient
         {
             // WindowBuilder.ClearButtons is called before the children are removed, and it
             // receives the same click handler that was passed when the buttons were built.
-            WindowBuilder.ClearButtons(MainStack, Window_OnButtonClick!);
+            WindowBuilder.ClearButtons(MainStack, Window_OnButtonClick);
 
             MainStack.Children.Clear();
         }

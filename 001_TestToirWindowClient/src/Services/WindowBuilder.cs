@@ -92,7 +92,7 @@ namespace TestToirWindowClient.Services
 
             Button btn = new Button
             {
-                Name = int.TryParse(button.Name, out int n) ? $"btn_{n.ToString()}" : button.Name,
+                Name = int.TryParse(button.Name, out int n) ? $"btn_{n}" : button.Name,
                 Content = btnContent,
                 Width = maxWidth,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
