@@ -7,8 +7,6 @@ namespace BralaRex.Common.Models.Requests;
 /// </summary>
 public class TechnicalStatusRequest<T>(Guid sessionId, T value) : ITechnicalStatusRequest where T : class
 {
-    private readonly T _value = value;
-    
     /// <summary>
     /// Идентификатор сессии
     /// </summary>
