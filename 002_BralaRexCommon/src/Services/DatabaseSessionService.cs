@@ -86,7 +86,7 @@ public class DatabaseSessionService : IDatabaseSessionService
                 queryParams: new()
                 {
                     ["action"] = "close",
-                    ["parameters"] = Newtonsoft.Json.JsonConvert.SerializeObject(new
+                    ["parameters"] = JsonConvert.SerializeObject(new
                     {
                         SessionId = sessionId.ToString(),
                     })

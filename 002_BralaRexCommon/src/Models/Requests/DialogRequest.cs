@@ -24,7 +24,7 @@ public class DialogRequest : IDialogFlowResponse
     public Guid AssistantSessionId => GetAssistantSessionId();
     
     private Guid GetAssistantSessionId()
-        => Output?.TryGetValue("phone", out var assistantSessionIdString) is true && Guid.TryParse(assistantSessionIdString.ToString(), out var assistantSessionId)
+        => Output?.TryGetValue("phone", out var assistantSessionIdString) is true && Guid.TryParse(assistantSessionIdString, out var assistantSessionId)
             ? assistantSessionId
             : Guid.Empty;
 }
