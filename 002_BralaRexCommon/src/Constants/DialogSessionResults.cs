@@ -1,7 +1,7 @@
 namespace BralaRex.Common.Constants;
 
 /// <summary>
-/// Коды, с которыми заканчивется сессия диалогов
+/// Коды, с которыми заканчивается сессия диалогов
 /// </summary>
 public enum DialogSessionResults
 {

@@ -10,7 +10,7 @@ namespace BralaRex.Common.Interfaces;
 public interface ICallCreationOptions
 {
     /// <summary>
-    /// Сервис-провайдер текущего DI-контйенера
+    /// Сервис-провайдер текущего DI-контейнера
     /// </summary>
     /// <remarks>Обязателен к заполнению</remarks>
     IServiceProvider ScopedServiceProvider { get; }
