@@ -30,7 +30,7 @@ public class DatabaseUtils
         CancellationToken token = default
     )
     {
-        var controllableDispose = connection is not null;
+        var disposedByCaller = connection is not null;
         
         connection ??= new SqlConnection(connectionString);
 
@@ -57,7 +57,7 @@ public class DatabaseUtils
         }
         finally
         {
-            if (!controllableDispose)
+            if (!disposedByCaller)
             {
                 if (connection.State != ConnectionState.Closed)
                     await connection.CloseAsync();
@@ -77,7 +77,7 @@ public class DatabaseUtils
         CancellationToken token = default
     )
     {
-        var controllableDispose = connection is not null;
+        var disposedByCaller = connection is not null;
         
         connection ??= new SqlConnection(connectionString);
 
@@ -121,7 +121,7 @@ public class DatabaseUtils
         }
         finally
         {
-            if (!controllableDispose) 
+            if (!disposedByCaller) 
             {
                 if (connection.State != ConnectionState.Closed)
                     await connection.CloseAsync();
