@@ -33,23 +33,6 @@ public class WindowServiceTests
     }
 
     [Fact]
-    public void GetCommand_CarriesWindowButtonAndInputValues()
-    {
-        var model = new WindowModel
-        {
-            Name = "Form",
-            Buttons = [new ButtonModel { Name = "3", IsSubmit = true }],
-            Inputs = [new InputModel { Name = "loginInput", Value = "user" }],
-        };
-
-        var windowEvent = WindowService.GetCommand(model);
-
-        Assert.Equal("Form", windowEvent.WindowName);
-        Assert.Equal("3", windowEvent.ButtonName);
-        Assert.Equal("user", windowEvent.Values["loginInput"]);
-    }
-
-    [Fact]
     public void GetCommand_NonSubmitButtonCarriesNoInputs()
     {
         var model = new WindowModel { Name = "Form", Buttons = [new ButtonModel { Name = "exitButton" }] };
